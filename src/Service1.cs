@@ -155,6 +155,7 @@ namespace SSP1126SignalRWindowsService
             {
                 Console.Clear();
                 _SSPFactoryHandler.GetState();
+                SSPSessionHandler.GetInstance().GetState();
 
             }
 
@@ -383,12 +384,14 @@ namespace SSP1126SignalRWindowsService
 
             public override System.Threading.Tasks.Task OnConnected()
             {
+                SSPSessionHandler.GetInstance().AddSession(Context.ConnectionId);
                 return base.OnConnected();
             }
 
             public override System.Threading.Tasks.Task OnDisconnected(bool stopCalled)
             {
                 _SSPFactoryHandler.RemoveFactory(Context.ConnectionId);
+                SSPSessionHandler.GetInstance().RemoveSession(Context.ConnectionId);
                 return base.OnDisconnected(stopCalled);
             }
 
