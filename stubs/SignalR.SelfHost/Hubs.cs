@@ -306,8 +306,8 @@ namespace Microsoft.AspNet.SignalR.Hubs
                     return new { I = id, E = "'" + methodName + "' method could not be resolved on '" + hubName + "'." };
                 }
                 object[] values = method.GetParameters().Select((p, i) => i < args.Length ? args[i].ToObject(p.ParameterType) : p.DefaultValue).ToArray();
-                object result = method.Invoke(CreateHub(type, connection), values);
-                return result == null ? (object)new { I = id } : new { I = id, R = result };
+                method.Invoke(CreateHub(type, connection), values);
+                return new { I = id };
             }
             catch (Exception e)
             {
