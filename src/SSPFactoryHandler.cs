@@ -31,80 +31,99 @@ namespace SSP1126SignalRWindowsService
         }
         public bool AddFactory(string key, string port, ref PcPosFactory factory)
         {
-            bool Status = false;
-            // An empty port is rejected, so no factory is stored without a matching port entry; a
-            // duplicate key returns false and the passed factory is not stored.
-            if (!Factories.ContainsKey(key) && port != string.Empty)
+            lock (_lock)
             {
-                Factories.Add(key, factory);
-                LockedPorts.Add(key, port);
-                Status = true;
+                bool Status = false;
+                // An empty port is rejected, so no factory is stored without a matching port entry, and
+                // so is a port another key holds; a duplicate key returns false and the passed factory
+                // is not stored.
+                if (!Factories.ContainsKey(key) && port != string.Empty && !LockedPorts.ContainsValue(port))
+                {
+                    Factories.Add(key, factory);
+                    LockedPorts.Add(key, port);
+                    Status = true;
+                }
+                return Status;
             }
-            return Status;
         }
         public bool RemoveFactory(string Key)
         {
-            bool Status = false;
-            if (Factories.ContainsKey(Key))
+            lock (_lock)
             {
-                // Dispose runs before removal so the terminal connection is released before the
-                // port is freed for another client.
-                Factories[Key].Dispose();
-                Status |= Factories.Remove(Key);
+                bool Status = false;
+                if (Factories.ContainsKey(Key))
+                {
+                    // Dispose runs before removal so the terminal connection is released before the
+                    // port is freed for another client.
+                    Factories[Key].Dispose();
+                    Status |= Factories.Remove(Key);
+                }
+                // The port entry is removed on its own check, so a key with only a port entry is still
+                // cleared; true means either entry was removed.
+                if (LockedPorts.ContainsKey(Key))
+                {
+                    Status |= LockedPorts.Remove(Key);
+                }
+                return Status;
             }
-            // The port entry is removed on its own check, so a key with only a port entry is still
-            // cleared; true means either entry was removed.
-            if (LockedPorts.ContainsKey(Key))
-            {
-                Status |= LockedPorts.Remove(Key);
-            }
-            return Status;
         }
         public PcPosFactory GetFactory(string Key)
         {
-            if (Factories.ContainsKey(Key))
-                return Factories[Key];
-            else
-                return null;
+            lock (_lock)
+            {
+                if (Factories.ContainsKey(Key))
+                    return Factories[Key];
+                else
+                    return null;
+            }
         }
         public bool ExistFactory(string Key)
         {
-            if (Factories.ContainsKey(Key))
-                return true;
-            else
-                return false;
+            lock (_lock)
+            {
+                if (Factories.ContainsKey(Key))
+                    return true;
+                else
+                    return false;
+            }
         }
         public bool IsPortLocked(string PortsName)
         {
-            // Scans values, not keys: a port is locked if any client holds it, whatever that
-            // client's key.
-            if (LockedPorts.Count(x => x.Value == PortsName) > 0)
-                return true;
-            else
-                return false;
+            lock (_lock)
+            {
+                // Scans values, not keys: a port is locked if any client holds it, whatever that
+                // client's key.
+                if (LockedPorts.Count(x => x.Value == PortsName) > 0)
+                    return true;
+                else
+                    return false;
+            }
         }
         public void GetState()
         {
-            try
+            lock (_lock)
             {
-                Console.WriteLine($"Factories {Factories.Count}");
-                foreach (var Id in Factories.Keys)
+                try
                 {
-                    Console.WriteLine(Id);
-                }
-                Console.WriteLine("------------------------------");
+                    Console.WriteLine($"Factories {Factories.Count}");
+                    foreach (var Id in Factories.Keys)
+                    {
+                        Console.WriteLine(Id);
+                    }
+                    Console.WriteLine("------------------------------");
 
-                Console.WriteLine($"Ports {LockedPorts.Count}");
-                foreach (var port in LockedPorts.Values)
+                    Console.WriteLine($"Ports {LockedPorts.Count}");
+                    foreach (var port in LockedPorts.Values)
+                    {
+                        Console.WriteLine(port);
+                    }
+                    Console.WriteLine("------------------------------");
+
+                }
+                catch (Exception)
                 {
-                    Console.WriteLine(port);
+
                 }
-                Console.WriteLine("------------------------------");
-
-            }
-            catch (Exception)
-            {
-
             }
         }
     }

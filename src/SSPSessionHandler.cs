@@ -30,45 +30,57 @@ namespace SSP1126SignalRWindowsService
         }
         public bool AddSession(string ConnectionId)
         {
-            bool Status = false;
-            // Duplicate ids return false and leave the existing result in place, so a reconnect
-            // keeps its last payment result.
-            if (!ConnectedIds.ContainsKey(ConnectionId))
+            lock (_lock)
             {
-                PosResult posResult = new PosResult();
-                ConnectedIds.Add(ConnectionId,posResult);
-                Status = true;
+                bool Status = false;
+                // Duplicate ids return false and leave the existing result in place, so a reconnect
+                // keeps its last payment result.
+                if (!ConnectedIds.ContainsKey(ConnectionId))
+                {
+                    PosResult posResult = new PosResult();
+                    ConnectedIds.Add(ConnectionId,posResult);
+                    Status = true;
+                }
+                return Status;
             }
-            return Status;
         }
         public bool RemoveSession(string ConnectionId)
         {
-            bool Status = false;
-            if (ConnectedIds.ContainsKey(ConnectionId))
+            lock (_lock)
             {
-                ConnectedIds.Remove(ConnectionId);
-                Status = true;
+                bool Status = false;
+                if (ConnectedIds.ContainsKey(ConnectionId))
+                {
+                    ConnectedIds.Remove(ConnectionId);
+                    Status = true;
+                }
+                return Status;
             }
-            return Status;
         }
         /// <summary>
         /// Returns null for an unknown id, so callers must check before reading the result.
         /// </summary>
         public PosResult GetSession(string ConnectionId)
         {
-            if (ConnectedIds.ContainsKey(ConnectionId))
-                return ConnectedIds[ConnectionId];
-            else
-                return null;
+            lock (_lock)
+            {
+                if (ConnectedIds.ContainsKey(ConnectionId))
+                    return ConnectedIds[ConnectionId];
+                else
+                    return null;
+            }
         }
         public void GetState()
         {
-            Console.WriteLine("Sessions");
-            foreach (var Id in ConnectedIds.Keys)
+            lock (_lock)
             {
-                Console.WriteLine(Id);
+                Console.WriteLine("Sessions");
+                foreach (var Id in ConnectedIds.Keys)
+                {
+                    Console.WriteLine(Id);
+                }
+                Console.WriteLine("------------------------------");
             }
-            Console.WriteLine("------------------------------");
         }
 
     }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Client;
 using SSP1126.PcPos.BaseClasses;
 using Xunit;
@@ -200,7 +201,7 @@ namespace SSP1126SignalRWindowsService.Tests
         }
 
         [Fact]
-        public void FactoryHandlerRefusesAnEmptyPortAndADuplicateKey()
+        public void FactoryHandlerRefusesAnEmptyPortAHeldPortAndADuplicateKey()
         {
             SSPFactoryHandler handler = SSPFactoryHandler.GetInstance();
             var factory = new PcPosFactory();
@@ -211,9 +212,25 @@ namespace SSP1126SignalRWindowsService.Tests
             Assert.False(handler.AddFactory("key", "COM12", ref other));
             Assert.Same(factory, handler.GetFactory("key"));
             Assert.False(handler.IsPortLocked("COM12"));
+            Assert.False(handler.AddFactory("other", "COM11", ref other));
             Assert.True(handler.RemoveFactory("key"));
             Assert.False(handler.IsPortLocked("COM11"));
             Assert.False(handler.RemoveFactory("key"));
+        }
+
+        [Fact]
+        public void HandlersStayWholeWhenManyClientsComeAndGoAtOnce()
+        {
+            SSPFactoryHandler handler = SSPFactoryHandler.GetInstance();
+            SSPSessionHandler sessions = SSPSessionHandler.GetInstance();
+            Parallel.For(0, 1000, i =>
+            {
+                var factory = new PcPosFactory();
+                handler.AddFactory("parallel" + i, "LAN" + i, ref factory);
+                sessions.AddSession("parallel" + i);
+            });
+            Assert.All(Enumerable.Range(0, 1000), i => Assert.True(handler.IsPortLocked("LAN" + i) && sessions.GetSession("parallel" + i) != null));
+            Parallel.For(0, 1000, i => Assert.True(handler.RemoveFactory("parallel" + i) && sessions.RemoveSession("parallel" + i)));
         }
     }
 }
