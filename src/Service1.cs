@@ -230,6 +230,7 @@ namespace SSP1126SignalRWindowsService
                 }
                 else
                 {
+                    _PcPosFactory.Dispose();
                     caller.Invoke("GetSystemResponse", "1");
                     LogHelper.Error("6:Transaction Reject");
                 }
