@@ -84,8 +84,9 @@ namespace SSP1126SignalRWindowsService
             }
             catch (Exception e)
             {
-                string url = ConfigurationSettings.AppSettings["HostUrl"].Trim();
+                string url = ConfigurationSettings.AppSettings["HostUrl"]?.Trim();
                 LogHelper.Info("Service Stopped on " + url + "\n" + e.Message);
+                throw;
             }
         }
 

@@ -76,7 +76,7 @@ namespace SSP1126SignalRWindowsService.Tests
         [Fact]
         public void StartLogsItsUrlAndWhyAnUrlCannotBeServed()
         {
-            Start();
+            Assert.Throws<TargetInvocationException>(() => Start());
             string log = File.ReadAllText(Common.LogPath);
             Assert.Contains("Service Started on " + Url, log);
             Assert.Contains("Service Stopped on " + Url + "\n", log);
