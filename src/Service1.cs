@@ -144,7 +144,7 @@ namespace SSP1126SignalRWindowsService
 
             public SSPHUB()
             {
-                SSPTimerHandler _SSPTimerHandler = SSPTimerHandler.GetInstance(_Timer_Elapsed);
+                SSPTimerHandler.GetInstance(_Timer_Elapsed);
             }
 
             private void _Timer_Elapsed(Object sender, ElapsedEventArgs e)
